@@ -1,0 +1,9 @@
+namespace Mellania.Local.Devx.Models
+{
+    public enum DiagnosticResultCode
+    {
+        Success,
+        Warning,
+        Fail
+    }
+}
