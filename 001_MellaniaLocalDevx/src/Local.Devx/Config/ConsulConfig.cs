@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
+using Mellania.Local.Devx.Models;
 
 namespace Mellania.Local.Devx.Config
 { 
@@ -42,6 +43,19 @@ terraform {
                 new KeyValuePair<Regex, string>(new Regex("scheme(.*)=(.*)\"https\""), "scheme = \"http\""),
                 new KeyValuePair<Regex, string>(new Regex("required_version(.*)=(.*)\"(.*)0.13.5\""), "required_version = \">= 0.13.5\"")
             };
+        }
+
+        public ConsulConfig(string sqlServer, string dockerHost) : this()
+        {
+            if (!string.IsNullOrEmpty(sqlServer))
+            {
+                _strReplacements.Add("#{SqlServer}", sqlServer);
+            }
+
+            if (!string.IsNullOrEmpty(dockerHost))
+            {
+                _strReplacements.Add("#{DockerHost}", dockerHost);
+            }
         }
 
         public async Task<UpdateConfigResult> UpdateConfigurationAsync(bool proxyOnly, List<string> paths = null, bool forceRefresh = false, bool useSnapshots = true, CancellationToken cancellationToken = default)
@@ -430,9 +444,9 @@ terraform {
 
             await source.CopyToWithReplacementsAsync(
                 tempDirectory.FullName,
-                overwrite: true,
-                stringReplacements: _strReplacements,
-                replacements: _regexReplacements,
+                recursive: true,
+                strReplacements: _strReplacements,
+                regExReplacements: _regexReplacements,
                 cancellationToken: cancellationToken);
                 
             //add the custom terraform backend file

@@ -59,7 +59,7 @@ namespace Mellania.Local.Devx
 
         private static string GetQuanovoLogPath()
         {
-            string logPath = Path.Combine(Workstation.QuanovoPath, "logs", "localdev");
+            string logPath = Path.Combine(Workstation.MoboPath, "logs", "localdev");
             if (!Directory.Exists(logPath))
             {
                 Directory.CreateDirectory(logPath);

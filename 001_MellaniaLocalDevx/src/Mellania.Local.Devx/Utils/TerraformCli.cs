@@ -13,7 +13,7 @@ namespace Mellania.Local.Devx
             return shell.ExecuteAsync("terraform", new[] { "version" }, cancellationToken);
         }
 
-        internal static async Task<ShellResult> ApplyAsync(string terraformPath, string workspaceName, int parallelism = 50, CancellationToken cancellationToken = default(CancellationToken))
+        internal static async Task<ShellResult> ApplyAsync(string terraformPath, string workspaceName, int parallelism = 50, int outputLinesToTake = int.MaxValue, CancellationToken cancellationToken = default(CancellationToken))
         {
             var directory = new DirectoryInfo(terraformPath);
             if (!directory.Exists)
@@ -30,7 +30,9 @@ namespace Mellania.Local.Devx
             }
 
             var arguments = new[] { "apply", $"-var=environment={workspaceName}", "-no-color", "-auto-approve", $"-parallelism={parallelism}" };
-            return await shell.ExecuteAsync("terraform", arguments, cancellationToken);
+            result = await shell.ExecuteAsync("terraform", arguments, cancellationToken);
+            result.Output = result.Output.Take(outputLinesToTake).ToList();
+            return result;
         }
     }
 }

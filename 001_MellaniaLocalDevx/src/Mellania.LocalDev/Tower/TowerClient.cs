@@ -13,14 +13,15 @@ namespace Mellania.Local.Devx.Tower
         private static TowerClient _instance;
         private const string ServiceAccountUsername = "builder-svc-acct";
 
-        private const string TowerUrl_LaunchGetServices = "https://tower.build.example/api/v2/job_templates/658/launch/";
-        private const string TowerUrl_LaunchGetWebsites = "https://tower.build.example/api/v2/job_templates/667/launch/";
+        private const string TowerUrl_LaunchGetServices = "api/v2/job_templates/658/launch/";
+        private const string TowerUrl_LaunchGetWebsites = "api/v2/job_templates/667/launch/";
 
         private readonly HttpClient _client = new HttpClient();
 
         public TowerClient()
         {
             _client.DefaultRequestHeaders.Clear();
+            _client.BaseAddress = new Uri(Environment.GetEnvironmentVariable("TOWER_HOST") ?? "https://tower.build.example");
         }
 
         public async Task<int> LaunchGetServicesJobAsync(string odes, string secret)
@@ -55,7 +56,7 @@ namespace Mellania.Local.Devx.Tower
 
         public async Task<TowerJobStatus> GetJobStatusAsync(int jobId, string secret)
         {
-            var url = $"https://tower.build.example/api/v2/jobs/{jobId}/";
+            var url = $"api/v2/jobs/{jobId}/";
             var request = CreateRequest(HttpMethod.Get, url, secret);
             var response = await _client.SendAsync(request);
             dynamic responseObject = JsonConvert.DeserializeObject<object>(await response.Content.ReadAsStringAsync());
@@ -72,7 +73,7 @@ namespace Mellania.Local.Devx.Tower
 
         public async Task<string> GetJobOutputAsync(int jobId, string secret)
         {
-            var url = $"https://tower.build.example/api/v2/jobs/{jobId}/stdout/?format=txt";
+            var url = $"api/v2/jobs/{jobId}/stdout/?format=txt";
             var request = CreateRequest(HttpMethod.Get, url, secret);
             var response = await _client.SendAsync(request);
             response.EnsureSuccessStatusCode();

@@ -1,0 +1,6 @@
+namespace Mellania.Local.Devx.Diagnostics
+{
+    public interface IAwsAuthDiagnostics : IDiagnostics, IDisposable
+    {
+    }
+}
