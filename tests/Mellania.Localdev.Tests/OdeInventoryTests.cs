@@ -24,6 +24,7 @@ public sealed class TowerFixture
         File.WriteAllText(inventory, Inventory);
         var port = LocaldevFixture.FreePort();
         LocaldevFixture.StartServer(port, "tower", "--port", port.ToString(), "--inventory", inventory, "--secret", secret);
+        File.Delete(inventory); // read by the stand-in before it listens
         return $"http://127.0.0.1:{port}";
     }
 
