@@ -51,6 +51,7 @@ resource ""consul_key_prefix"" ""orders"" {
         {
             WriteFile("LocalDev/consul/cluster-config/main.tf", ClusterConfig);
             WriteFile("orders/terraform/main.tf", OrdersConfig);
+            WriteFile("orders/terraform/files/connection.txt", "Server=#{SqlServer}");
             WriteFile("LocalDev/consul/service-config-dirs.txt", "configuration/LocalDev/consul/cluster-config\nconfiguration/orders/terraform\n");
             LocaldevFixture.Git(_configuration, null, "init", "-q", "-b", "main");
             LocaldevFixture.Git(_configuration, null, "add", "-A");
@@ -79,6 +80,8 @@ resource ""consul_key_prefix"" ""orders"" {
         Assert.Equal("sql01", await Key("configuration/platform/orders/sql_server"));
         Assert.Equal("local", await Key("configuration/platform/orders/environment"));
         Assert.Equal("dc1", await Key("configuration/cluster/local/datacenter"));
+        var orders = first.Report.Single(r => Path.GetFileName(r.Path) == "orders").Path;
+        Assert.Equal("Server=sql01", File.ReadAllText(Path.Combine(orders, "files", "connection.txt")).Trim());
         Assert.True(File.Exists(Path.Combine(_fixture.Home, ".docker-stub", "consul-server1", "consul", "data", "local.snap")));
 
         await _consul.DeleteAsync("v1/kv/?recurse=true");

@@ -63,7 +63,7 @@ namespace Mellania.Local.Devx
             {
                 if (cancellationToken.IsCancellationRequested) throw new TaskCanceledException();
                 var newDestinationDir = Path.Combine(targetDirectory, subDir.Name);
-                await subDir.CopyToWithReplacementsAsync(newDestinationDir, true, null, null, cancellationToken);
+                await subDir.CopyToWithReplacementsAsync(newDestinationDir, true, strReplacements, regExReplacements, cancellationToken);
             }
         }
 

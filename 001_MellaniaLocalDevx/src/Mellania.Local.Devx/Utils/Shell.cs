@@ -93,7 +93,7 @@ namespace Mellania.Local.Devx
                 var task = Command.Run(
                     command,
                     arguments,
-                    x => { SetupOptions(x, cancellationToken); });
+                    x => { SetupOptions(x, cancellationToken); if (environmentVariables != null) x.EnvironmentVariables(environmentVariables); });
                 task.StandardInput.Write(standardInput);
                 task.StandardInput.Flush();
                 task.StandardInput.Close();
