@@ -26,7 +26,7 @@ namespace Mellania.Local.Devx
                                                   cancellationToken);
         }
 
-        internal async Task SaveSnaphotAsync(bool proxyOnly, CancellationToken cancellationToken = default)
+        internal async Task SaveSnapshotAsync(bool proxyOnly, CancellationToken cancellationToken = default)
         {
             var result = await DockerCli.ExecAsync("consul-server1", "consul",
                 new[] { "snapshot", "save", proxyOnly ? "/consul/data/proxy.snap" : "/consul/data/local.snap" },
@@ -38,7 +38,7 @@ namespace Mellania.Local.Devx
             }
         }
 
-        internal async Task RestoreSnaphotAsync(bool proxyOnly, CancellationToken cancellationToken = default)
+        internal async Task RestoreSnapshotAsync(bool proxyOnly, CancellationToken cancellationToken = default)
         {
             var lsResult = await DockerCli.ExecAsync("consul-server1", "ls", new[] { "/consul/data" },
                 cancellationToken);

@@ -5,14 +5,14 @@ namespace Mellania.Local.Devx
 {
     internal class DirectoryTracker
     {
-        internal static readonly string LocalUserTempDirPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) ?? "";
+        internal static readonly string UserProfilePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) ?? "";
 
         private readonly string _stateFilePath;
         private readonly Lazy<ConcurrentDictionary<string, string>> _dirDictionary;
 
         internal DirectoryTracker(string appName, string context)
         {
-            _stateFilePath = Path.Combine(LocalUserTempDirPath, "." + appName, $"{context}.json");
+            _stateFilePath = Path.Combine(UserProfilePath, "." + appName, $"{context}.json");
 
             _dirDictionary = new Lazy<ConcurrentDictionary<string, string>>(() =>
             {

@@ -100,7 +100,7 @@ terraform {
                 NotifyAndLog(false, "Attempting to restore consul snapshot");
                 try
                 {
-                    await _consul.RestoreSnaphotAsync(proxyOnly, cancellationToken);
+                    await _consul.RestoreSnapshotAsync(proxyOnly, cancellationToken);
                 }
                 catch (Exception e)
                 {
@@ -182,7 +182,7 @@ terraform {
                 NotifyAndLog(false, "Attempting to save consul snapshot");
                 try
                 {
-                    await _consul.SaveSnaphotAsync(proxyOnly);
+                    await _consul.SaveSnapshotAsync(proxyOnly);
                 }
                 catch (Exception e)
                 {

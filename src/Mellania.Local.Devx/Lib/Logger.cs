@@ -5,7 +5,7 @@ namespace Mellania.Local.Devx
 {
     public class Logger
     {
-        private static Lazy<string> _logDirectory = new Lazy<string>(() => GetQuanovoLogPath());
+        private static Lazy<string> _logDirectory = new Lazy<string>(() => GetMoboLogPath());
         private static string _logFile = null;
         private static int? _logDay;
         private static object _lock = new object();
@@ -57,7 +57,7 @@ namespace Mellania.Local.Devx
             return _logFile;
         }
 
-        private static string GetQuanovoLogPath()
+        private static string GetMoboLogPath()
         {
             string logPath = Path.Combine(Workstation.MoboPath, "logs", "localdev");
             if (!Directory.Exists(logPath))

@@ -18,13 +18,13 @@ public class OdeInventory : IOdeInventory
     private const string RegexMatchName_Content = "match_content";
     private const string RegexMatchName_Error = "error_content";
     
-    // SSMC paths
-    private const string SSMCAccountPropertyName = "/tower/service-accounts/builder";
+    // SSM parameter paths
+    private const string SSMAccountParameterName = "/tower/service-accounts/builder";
 
     // Regex group/capture
     // Matches all JSON (Non-greedy) + captures IP address
     private const string SuccessTowerJobContent_RegexMatch_JsonWithIp = "ok.*\\[(?'ip'.*)\\] =>.*(?'match_content'(?:.*\\n)*?)}\\r?\\n";
-    private const string SuccessTowerJobcontent_RegexMatch_RecapString = @"PLAY RECAP.*";
+    private const string SuccessTowerJobContent_RegexMatch_RecapString = @"PLAY RECAP.*";
 
     // Regex group/capture
     private const string FailedTowerJobContent_RegexMatch = @"ERROR! (?'error_content'.*)";
@@ -33,7 +33,7 @@ public class OdeInventory : IOdeInventory
     private const string BadLimitInputError = "Specified hosts and/or --limit does not match any hosts";
 
     // Local cache
-    private string _sscmTowerAccount;
+    private string _ssmTowerAccount;
 
     public OdeInventory(ITowerClient towerClient)
     {
@@ -49,19 +49,19 @@ public class OdeInventory : IOdeInventory
 
     public virtual async Task<string> GetTowerAccountAsync()
     {
-        if (_sscmTowerAccount == null)
+        if (_ssmTowerAccount == null)
         {
-            var ssmc = new AmazonSimpleSystemsManagementClient();
-            var result = await ssmc.GetParameterAsync(new GetParameterRequest
+            var ssmClient = new AmazonSimpleSystemsManagementClient();
+            var result = await ssmClient.GetParameterAsync(new GetParameterRequest
             {
-                Name = SSMCAccountPropertyName,
+                Name = SSMAccountParameterName,
                 WithDecryption = true
             });
 
-            _sscmTowerAccount = result.Parameter.Value;
+            _ssmTowerAccount = result.Parameter.Value;
         }
 
-        return _sscmTowerAccount;
+        return _ssmTowerAccount;
     }
 
     public async Task<IEnumerable<Models.OdeModels.Ode>> GetMellaniaServicesAsync(IEnumerable<string> odes)
@@ -245,7 +245,7 @@ public class OdeInventory : IOdeInventory
     private async Task<MatchCollection> GetRegexMatchedContent(int jobId)
     {
         var jobRetryPolicy = Policy.HandleResult<string>(content =>
-                !Regex.IsMatch(content, SuccessTowerJobcontent_RegexMatch_RecapString))
+                !Regex.IsMatch(content, SuccessTowerJobContent_RegexMatch_RecapString))
             .WaitAndRetryAsync(
                 // It can take 6 seconds (average) for stdout to write on each server
                 // So we need a long retryCount so we don't fail the entire command on one ip
