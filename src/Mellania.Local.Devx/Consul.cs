@@ -28,7 +28,7 @@ namespace Mellania.Local.Devx
 
         internal async Task SaveSnapshotAsync(bool proxyOnly, CancellationToken cancellationToken = default)
         {
-            var result = await DockerCli.ExecAsync("consul-server1", "consul",
+            var result = await DockerCli.ExecAsync(StaticResource.ConsulContainerName, "consul",
                 new[] { "snapshot", "save", proxyOnly ? "/consul/data/proxy.snap" : "/consul/data/local.snap" },
                 cancellationToken);
 
@@ -40,7 +40,7 @@ namespace Mellania.Local.Devx
 
         internal async Task RestoreSnapshotAsync(bool proxyOnly, CancellationToken cancellationToken = default)
         {
-            var lsResult = await DockerCli.ExecAsync("consul-server1", "ls", new[] { "/consul/data" },
+            var lsResult = await DockerCli.ExecAsync(StaticResource.ConsulContainerName, "ls", new[] { "/consul/data" },
                 cancellationToken);
 
             if (!lsResult.Success)
@@ -58,7 +58,7 @@ namespace Mellania.Local.Devx
                 throw new ConsulException("full local snapshot not found");
             }
 
-            var result = await DockerCli.ExecAsync("consul-server1", "consul",
+            var result = await DockerCli.ExecAsync(StaticResource.ConsulContainerName, "consul",
                 new[] { "snapshot", "restore", proxyOnly ? "/consul/data/proxy.snap" : "/consul/data/local.snap" },
                 cancellationToken);
 

@@ -56,7 +56,7 @@ namespace Mellania.Local.Devx
             }
             else
             {
-                ConsulUrl = "http://127.0.0.1:8500";
+                ConsulUrl = StaticResource.DefaultConsulUrl;
             }
 
             MoboPath = IsWindows

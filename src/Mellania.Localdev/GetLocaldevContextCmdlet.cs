@@ -14,7 +14,7 @@ namespace Mellania.Localdev
             using (var cancellationSource = new System.Threading.CancellationTokenSource())
             {
                 var vpnTask = Workstation.IsVpnConnectedAsync(cancellationSource.Token);
-                var redisTask = Workstation.TestNetConnectionAsync("cache-primary.example", 6379, cancellationSource.Token);
+                var redisTask = Workstation.TestNetConnectionAsync("cache-primary.example", StaticResource.RedisPortNumber, cancellationSource.Token);
                 
                 if (!Task.WaitAll(new[] { vpnTask, redisTask }, 3000))
                 {

@@ -220,7 +220,7 @@ terraform {
                 }
             }
 
-            if (Workstation.ConsulUrl != "http://127.0.0.1:8500")
+            if (Workstation.ConsulUrl != StaticResource.DefaultConsulUrl)
             {
                 NotifyAndLog(true, $"Detected non default consul address {Workstation.ConsulUrl} which may cause problems{Environment.NewLine}hint: consider deleting environment variable CONSUL_HTTP_ADDR");
             }
