@@ -33,8 +33,7 @@ namespace Mellania.Local.Devx
 
         internal static async Task<bool> CommitExistsAsync(string gitRepoPath, string sha, CancellationToken cancellationToken = default)
         {
-            ShellResult result;
-            result = await GitBranchAsync(gitRepoPath, cancellationToken, "--show-current");
+            var result = await GitBranchAsync(gitRepoPath, cancellationToken, "--show-current");
             
             if (!result.Success)  throw new Exception(result.ToString());
 

@@ -152,8 +152,6 @@ terraform {
                     );
                     return;
                 }
-                
-                var folderName = new DirectoryInfo(dirTrackerResult.FolderPath).Name;
 
                 var tfResult = await TerraformApplyAsync(dirTrackerResult.FolderPath, result.Workspace, ct);
                 terraformResults.Add(tfResult);

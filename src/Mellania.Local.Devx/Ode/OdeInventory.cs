@@ -80,8 +80,7 @@ public class OdeInventory : IOdeInventory
             if (!isJobCompleted)
                 return Array.Empty<Models.OdeModels.Ode>();
 
-            var services = await GetOdeServices(jobId);
-            return services;
+            return await GetOdeServices(jobId);
         }
         catch (Exception ex)
         {
@@ -106,8 +105,7 @@ public class OdeInventory : IOdeInventory
             if (!isJobCompleted)
                 return Array.Empty<Models.OdeModels.Ode>();
 
-            var odesByIp = await GetOdeWebsites(jobId);
-            return odesByIp;
+            return await GetOdeWebsites(jobId);
         }
         catch (Exception ex)
         {
@@ -118,10 +116,8 @@ public class OdeInventory : IOdeInventory
 
     private string FormatOdes(IEnumerable<string> odes)
     {
-        var odeResult = string.Join(',', odes
+        return string.Join(',', odes
             .Select(o => $"tag_Name_*{o}"));
-
-        return odeResult;
     }
 
     // Only covers (some) lifecycle states

@@ -10,7 +10,6 @@ namespace Mellania.Local.Devx.Tower
 {
     public class TowerClient : ITowerClient
     {
-        private static TowerClient _instance;
         private const string ServiceAccountUsername = "builder-svc-acct";
 
         private const string TowerUrl_LaunchGetServices = "api/v2/job_templates/658/launch/";
