@@ -134,7 +134,7 @@ public class OdeInventory : IOdeInventory
                     Logger.Debug($"Waiting for job ({jobId}) to finish..");
                 });
 
-        var toReturn = await
+        var jobStatus = await
             Policy.HandleResult<TowerJobStatus>(t => t.Success == false).FallbackAsync(
                     new TowerJobStatus("", false), (_, _) => FailOnTowerJobError(jobId))
                 .WrapAsync(
@@ -148,7 +148,7 @@ public class OdeInventory : IOdeInventory
                 .ExecuteAsync(async () =>
                     await _towerClient.GetJobStatusAsync(jobId, await GetTowerAccountAsync()));
 
-        if (toReturn.Status != "successful")
+        if (jobStatus.Status != "successful")
             throw new TowerJobException(jobId,
                 $"The Tower job ({jobId}) was retried too many times without a successful response.");
         Logger.Info($"Tower job ({jobId}) has successfully completed");
