@@ -74,7 +74,7 @@ namespace Mellania.Localdev
             {
                 foreach (var key in additionalDetails.Keys)
                 {
-                    details.Add(key, additionalDetails[key]);
+                    details[key] = additionalDetails[key];
                 }
             }
 

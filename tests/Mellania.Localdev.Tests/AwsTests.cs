@@ -23,17 +23,21 @@ public class AwsTests
     [Fact]
     public void PublishAuditEvent_IsTest_WritesTheRecordsWithDetailsAndVpn()
     {
+        var withVpn = Log("deploy");
+        withVpn.EventDetails["vpn"] = "yes";
         using var powerShell = LocaldevFixture.Cmdlet("Publish-AuditEvent")
-            .AddParameter("Log", new[] { Log("build") }).AddParameter("IsTest", true);
+            .AddParameter("Log", new[] { Log("build"), withVpn }).AddParameter("IsTest", true);
 
-        var records = (IEnumerable<RedshiftLocaldevAuditLog>)Assert.Single(powerShell.Invoke()).BaseObject;
+        var records = ((IEnumerable<RedshiftLocaldevAuditLog>)Assert.Single(powerShell.Invoke()).BaseObject).ToList();
 
-        var record = Assert.Single(records);
+        Assert.Equal(2, records.Count);
+        var record = records[0];
         Assert.Equal("build", record.Event_Name);
         Assert.Equal(1500, record.Elapsed_MS);
         var details = JObject.Parse(record.Details);
         Assert.Equal("Admin", (string)details["app"]);
         Assert.False((bool)details["vpn"]);
+        Assert.False((bool)JObject.Parse(records[1].Details)["vpn"]);
     }
 
     [Fact]
