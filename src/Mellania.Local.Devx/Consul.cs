@@ -34,7 +34,7 @@ namespace Mellania.Local.Devx
 
             if (!result.Success)
             {
-                throw new ConsulException($"snapshot failed. {result.Output}");
+                throw new ConsulException($"snapshot failed. {string.Join(".  ", result.Output)}");
             }
         }
 
@@ -45,7 +45,7 @@ namespace Mellania.Local.Devx
 
             if (!lsResult.Success)
             {
-                throw new ConsulException($"ls /consul/data failed. {lsResult.Output}");
+                throw new ConsulException($"ls /consul/data failed. {string.Join(".  ", lsResult.Output)}");
             }
 
             if (proxyOnly && !lsResult.Output.Any(x => x.Equals("proxy.snap")))

@@ -176,7 +176,7 @@ namespace Mellania.Local.Devx
             if (!files.Any()) return "";
 
             var dirPath = d.FullName;
-            var md5 = MD5.Create();
+            using var md5 = MD5.Create();
 
             for (var i = 0; i < files.Count; i++)
             {

@@ -41,6 +41,34 @@ public class AwsTests
     }
 
     [Fact]
+    public void AuditLogDetails_CanBeAddedToAnEntryMadeWithoutDetails()
+    {
+        var log = new RedshiftLocaldevAuditLog();
+        log.AddDetail("app", "Admin");
+        Assert.Equal("Admin", (string)JObject.Parse(log.Details)["app"]);
+    }
+
+    [Fact]
+    public async Task KinesisLogStream_ReportsOnlyTheRecordsOfTheBatchThatThrew()
+    {
+        using var kinesis = new AmazonKinesisClient();
+        await kinesis.CreateStreamAsync(new CreateStreamRequest { StreamName = "batches", ShardCount = 1 });
+        using var stream = new KinesisLogStream<string>(new LogStreamingConfig<string>("batches", "us-east-1"), new SecondRequestFails());
+
+        var result = await stream.Send(Enumerable.Range(0, 501).Select(i => i.ToString()));
+
+        Assert.Equal("500", Assert.Single(result.FailedLogObjects).LogObject);
+    }
+
+    private class SecondRequestFails : AmazonKinesisClient
+    {
+        private int _requests;
+
+        public override Task<PutRecordsResponse> PutRecordsAsync(PutRecordsRequest request, CancellationToken cancellationToken = default)
+            => Interlocked.Increment(ref _requests) == 2 ? throw new AmazonKinesisException("connection reset") : base.PutRecordsAsync(request, cancellationToken);
+    }
+
+    [Fact]
     public async Task PublishAuditEvent_SendsToTheStream_AndReportsAMissingStreamOnDebug()
     {
         using var kinesis = new AmazonKinesisClient();

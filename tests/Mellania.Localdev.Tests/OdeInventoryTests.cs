@@ -83,6 +83,8 @@ public class OdeInventoryTests : IClassFixture<TowerFixture>
             var odeInventory = new OdeInventory(new TowerClient(), 100);
             var wrongSecret = await Assert.ThrowsAsync<TowerJobException>(() => odeInventory.GetMellaniaWebAppsAsync(new[] { "OnDemand01" }));
             Assert.StartsWith("Tower job template has failed to launch.", wrongSecret.Message);
+            Assert.Contains("401 (Unauthorized)", wrongSecret.Message);
+            await Assert.ThrowsAsync<HttpRequestException>(() => new TowerClient().GetJobStatusAsync(1, "tower-secret"));
         }
         finally
         {

@@ -127,6 +127,26 @@ resource ""consul_key_prefix"" ""orders"" {
         }
     }
 
+    [Fact]
+    public void SnapshotFailures_WarnWithTheCommandsOutput()
+    {
+        var notAFolder = Path.Combine(_fixture.Root, "consul-data");
+        File.WriteAllText(notAFolder, "");
+        Environment.SetEnvironmentVariable("DOCKER_CONSUL_DATA", notAFolder);
+        try
+        {
+            using var powerShell = LocaldevFixture.Cmdlet("Update-MellaniaConfig");
+            powerShell.Invoke();
+            var warnings = powerShell.Streams.Warning.Select(w => w.Message).ToList();
+            Assert.Contains(warnings, w => w.StartsWith("error restoring consul snapshot.  ls /consul/data failed. mkdir: cannot create directory"));
+            Assert.Contains(warnings, w => w.StartsWith("error saving consul snapshot.  snapshot failed. mkdir: cannot create directory"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("DOCKER_CONSUL_DATA", null);
+        }
+    }
+
     private static UpdateConfigResult Update(params (string Name, object Value)[] parameters)
     {
         using var powerShell = LocaldevFixture.Cmdlet("Update-MellaniaConfig");

@@ -67,22 +67,25 @@ namespace Mellania.Local.Devx
             var batches = CreateBatches(entries);
 
             var sendResults = new SendResult<T>();
+            var tasks = batches.Select(batch => ProcessBatch(batch, previousAttempts)).ToArray();
 
             try
             {
-                var tasks = batches.Select(batch => ProcessBatch(batch, previousAttempts)).ToArray();
                 var results = await Task.WhenAll(tasks).ConfigureAwait(false);
                 sendResults.FailedLogObjects = results.SelectMany(x => x).ToList();
             }
             catch (Exception exception)
             {
-                sendResults.FailedLogObjects = logObjects
-                    .Select(x => new FailedLogObject<T>
-                    {
-                        LogObject = x,
-                        ErrorCode = "Exception",
-                        Message = exception.Message
-                    })
+                // batches that completed keep their own results: their records were delivered
+                sendResults.FailedLogObjects = batches
+                    .Zip(tasks, (batch, task) => task.IsCompletedSuccessfully ? task.Result : batch
+                        .Select(x => new FailedLogObject<T>
+                        {
+                            LogObject = x.LogObject,
+                            ErrorCode = "Exception",
+                            Message = exception.Message
+                        }))
+                    .SelectMany(x => x)
                     .ToList();
                 Logger.ErrorException("Error putting messages to kinesis", exception);
             }
@@ -137,7 +140,7 @@ namespace Mellania.Local.Devx
 
             ultimatelyFailedRecords.AddRange(batch.Select(x => new FailedLogObject<T>
             {
-                Attempts = InternalErrorReattempts + 1,
+                Attempts = previousAttempts + InternalErrorReattempts + 1,
                 ErrorCode = "InternalFailure",
                 LogObject = x.LogObject,
                 Message = "Internal Failure"

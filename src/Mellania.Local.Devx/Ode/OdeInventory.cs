@@ -51,7 +51,7 @@ public class OdeInventory : IOdeInventory
     {
         if (_ssmTowerAccount == null)
         {
-            var ssmClient = new AmazonSimpleSystemsManagementClient();
+            using var ssmClient = new AmazonSimpleSystemsManagementClient();
             var result = await ssmClient.GetParameterAsync(new GetParameterRequest
             {
                 Name = SSMAccountParameterName,

@@ -25,7 +25,7 @@ namespace Mellania.Local.Devx
 
         public void AddDetail(string key, string value)
         {
-            _detailsCollection[key] = value;
+            (_detailsCollection ??= new Hashtable())[key] = value;
         }
 
         public static RedshiftLocaldevAuditLog Create(  string eventName,

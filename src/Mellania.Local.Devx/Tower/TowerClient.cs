@@ -42,6 +42,7 @@ namespace Mellania.Local.Devx.Tower
             try
             {
                 var response = await _client.SendAsync(request);
+                response.EnsureSuccessStatusCode();
                 dynamic responseObject = JsonConvert.DeserializeObject<object>(await response.Content.ReadAsStringAsync());
                 return (int)responseObject.id;
             }
@@ -66,6 +67,7 @@ namespace Mellania.Local.Devx.Tower
                 throw new TowerJobException(jobId, $"Tower job ({jobId}) could not be found in Tower.");
             }
 
+            response.EnsureSuccessStatusCode();
             string status = responseObject.status;
             return new TowerJobStatus(status, !(bool)responseObject?.failed);
         }
